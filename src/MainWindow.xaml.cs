@@ -35,12 +35,15 @@ namespace PictureShrinker
                     // Only the top level of the folder is searched, for the *.jpg pattern.
                     string[] files = Directory.GetFiles(fdlg.SelectedPath, "*.jpg");
                     nCount = files.Length;
+                    // An empty folder drops the earlier selection and disables Start.
+                    m_filenames = files;
+                    btnStart.IsEnabled = false;
                     foreach (string file in files)
                     {
                         m_filenames = files;
-                        // Start is enabled only when the folder holds at least one match; an empty
-                        // folder leaves it unchanged.
-                        if (nCount > 0)
+                        // Start is enabled only when the folder holds at least one match, and not
+                        // while a run is busy (RunWorkerCompleted enables it then).
+                        if (nCount > 0 && !backgroundWorker.IsBusy)
                         {
                             btnStart.IsEnabled = true;
                         }
@@ -57,7 +60,7 @@ namespace PictureShrinker
                 {
                     nCount = ofd.FileNames.Length;
                     m_filenames = ofd.FileNames;
-                    btnStart.IsEnabled = true;
+                    btnStart.IsEnabled = !backgroundWorker.IsBusy;
                 }
             }
         }
@@ -172,6 +175,8 @@ namespace PictureShrinker
                     stream.Position = 0;
                     bi.BeginInit();
                     bi.StreamSource = stream;
+                    // OnLoad decodes the whole picture at EndInit, before the file is truncated.
+                    bi.CacheOption = BitmapCacheOption.OnLoad;
 
                     bi.DecodePixelWidth = data.Width;
                     if(data.KeepRatio == true)
@@ -312,9 +317,17 @@ namespace PictureShrinker
 
         private void BackgroundWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            // The same object DoWork stored in e.Result, now holding the number of files saved.
-            WorkerUIData data = (WorkerUIData)e.Result;
-            tbResult.Text = data.Count.ToString() + " file(s) shrinked";
+            // A file that failed stops the run; reading e.Result would rethrow its exception.
+            if (e.Error != null)
+            {
+                tbResult.Text = e.Error.Message;
+            }
+            else
+            {
+                // The same object DoWork stored in e.Result, now holding the number of files saved.
+                WorkerUIData data = (WorkerUIData)e.Result;
+                tbResult.Text = data.Count.ToString() + " file(s) shrinked";
+            }
             progressBar1.Visibility = Visibility.Hidden;
             btnStart.IsEnabled = true;
 

@@ -151,14 +151,14 @@ namespace PictureShrinker
              }
         }
         /// <summary>
-        /// Re-encodes one JPEG in place, but only when GetImageRation returns a non-zero ratio,
+        /// Re-encodes one JPEG in place, but only when GetImageRatio returns a non-zero ratio,
         /// i.e. the picture decodes and is wider than the target width. Count goes up only after a
         /// successful save.
         /// </summary>
         private void SaveFile(string file, WorkerUIData data)
         {
             Uri uri = new Uri(file);
-            double dRatio = GetImageRation(uri, data);
+            double dRatio = GetImageRatio(uri, data);
             BitmapImage bi = new BitmapImage();
             bi.UriSource = uri;
 
@@ -170,8 +170,8 @@ namespace PictureShrinker
                     // truncates the same file, and the decoder must not read from it after that.
                     MemoryStream stream = new MemoryStream();
 
-                    byte[] data1 = File.ReadAllBytes(file);
-                    stream.Write(data1, 0, data1.Length);
+                    byte[] fileBytes = File.ReadAllBytes(file);
+                    stream.Write(fileBytes, 0, fileBytes.Length);
                     stream.Position = 0;
                     bi.BeginInit();
                     bi.StreamSource = stream;
@@ -243,23 +243,23 @@ namespace PictureShrinker
         /// Returns width/height of the source, or 0 as a "skip this file" signal when it cannot be
         /// decoded, has a non-positive size, or is not wider than the target width.
         /// </summary>
-        private double GetImageRation(Uri uri,WorkerUIData data)
+        private double GetImageRatio(Uri uri,WorkerUIData data)
         {
-            BitmapFrame decoder=null;
+            BitmapFrame frame=null;
             try
             {
                // OnLoad reads the whole image at once, so the file is not held open when SaveFile
                // later rewrites it.
-               decoder = BitmapFrame.Create(uri, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+               frame = BitmapFrame.Create(uri, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             }
             catch (Exception)
             {
                 return 0;
             }
-            if (decoder == null)
+            if (frame == null)
                 return 0;
-            int width = decoder.PixelWidth;
-            int height = decoder.PixelHeight;
+            int width = frame.PixelWidth;
+            int height = frame.PixelHeight;
             if(width <=0 || height <=0)
                 return 0;
             if (width <= data.Width)

@@ -191,7 +191,6 @@ namespace PictureShrinker
                     }
 
                     bi.EndInit();
-                    string strPath = System.IO.Path.GetDirectoryName(file);
                     // FileMode.Create overwrites the original; the source pixels now live only in
                     // the decoded bitmap.
                     using (FileStream fileStream = new FileStream(file, FileMode.Create))
@@ -264,8 +263,7 @@ namespace PictureShrinker
                 return 0;
             if (width <= data.Width)
                 return 0;
-            double dVal = (double)width / (double)height;
-            return dVal;
+            return (double)width / height;
         }
 
         /// <summary>
